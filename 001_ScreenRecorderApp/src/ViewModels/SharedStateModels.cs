@@ -1,0 +1,7 @@
+namespace ScreenRecorder.App.ViewModels;
+
+/// <summary>音频设备项。</summary>
+public sealed record AudioDeviceItem(string Id, string Name);
+
+/// <summary>视频文件项。</summary>
+public sealed record VideoFileItem(string Path, string Name, string SizeDesc);
