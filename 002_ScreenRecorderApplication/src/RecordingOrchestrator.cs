@@ -33,10 +33,10 @@ public sealed class RecordingOrchestrator : IRecordingOrchestrator
         {
             // Starting is allowed again after a finished or failed session, and each start
             // replaces CurrentSession with a new one.
-            if (State is RecorderState.Idle or RecorderState.Completed or RecorderState.Error)
+            if (State is RecorderState.Idle or RecorderState.Completed or RecorderState.Failed)
             {
-                CurrentSession = new RecordingSession { State = RecorderState.Starting, Options = options };
-                State = RecorderState.Starting;
+                CurrentSession = new RecordingSession { State = RecorderState.Preparing, Options = options };
+                State = RecorderState.Preparing;
             }
             else
             {
@@ -45,7 +45,7 @@ public sealed class RecordingOrchestrator : IRecordingOrchestrator
         }
 
         // Capture and encoding are started outside the lock, so a second StartAsync during this
-        // window sees Starting and throws instead of starting twice.
+        // window sees Preparing and throws instead of starting twice.
         await _videoCaptureService.StartAsync(options, cancellationToken);
         // The encoder starts after video capture and before audio capture, whereas pause and
         // resume use other orders.

@@ -12,8 +12,8 @@ public static class FfmpegCommandBuilder
     {
         var preset = options.Quality switch
         {
-            QualityPreset.Fast => "veryfast",
-            QualityPreset.Balanced => "faster",
+            QualityPreset.Low => "veryfast",
+            QualityPreset.Medium => "faster",
             _ => "medium"
         };
 
