@@ -993,3 +993,5 @@ public partial class DrawingOverlayWindow : Window
     private Point _textInsertPoint;
 
 }
+
+public enum DrawTool { Cursor, Pen, Highlighter, Line, Arrow, Rect, Ellipse, Text, Eraser }

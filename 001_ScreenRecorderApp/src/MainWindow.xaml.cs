@@ -139,7 +139,7 @@ public partial class MainWindow : Window
             _notifyIcon.Dispose();
             _notifyIcon = null;
         }
-        Application.Current.Shutdown();
+        System.Windows.Application.Current.Shutdown();
     }
 
     private void OnTitleBarDrag(object sender, MouseButtonEventArgs e)
@@ -242,7 +242,7 @@ public partial class MainWindow : Window
         var contextMenu = new WinForms.ContextMenuStrip();
         var exitItem = new WinForms.ToolStripMenuItem("Exit", null, (_, _) => 
         {
-            Application.Current.Shutdown();
+            System.Windows.Application.Current.Shutdown();
         });
         contextMenu.Items.Add(exitItem);
         _notifyIcon.ContextMenuStrip = contextMenu;

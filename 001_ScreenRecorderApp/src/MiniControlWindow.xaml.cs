@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using ScreenRecorder.App.ViewModels;
-using ScreenRecorder.Localization;
 
 namespace ScreenRecorder.App;
 

@@ -11,6 +11,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using ScreenRecorder.Application;
+using ScreenRecorder.Application.Interfaces;
 using ScreenRecorder.App.Services;
 using ScreenRecorder.Domain;
 using System.Windows;
