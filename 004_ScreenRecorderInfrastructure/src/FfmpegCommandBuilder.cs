@@ -4,7 +4,8 @@ namespace ScreenRecorder.Infrastructure;
 
 /// <summary>
 /// Produces the full FFmpeg argument string: input 0 is raw BGRA frames from the named pipe, input
-/// 1 is a generated silent stereo track, so the output always carries an audio stream.
+/// 1 is a generated silent stereo track, so the output always carries an audio stream. The silent
+/// track never ends by itself, so -shortest ends the output when the pipe closes.
 /// </summary>
 public static class FfmpegCommandBuilder
 {
@@ -41,13 +42,13 @@ public static class FfmpegCommandBuilder
         }
 
         // The mp4 faststart flag moves the index to the front of the file; matroska output skips
-        // it.
+        // it. -shortest cuts the endless silent track at the video's end.
         return  
             $"-y {videoInput} " +
             $"-f lavfi -i anullsrc=channel_layout=stereo:sample_rate=48000 {videoFilter}" +
             $"-c:v libx264 -preset {preset} -tune zerolatency -b:v {options.VideoBitrateKbps}k -pix_fmt yuv420p " +
             $"-r {options.FramesPerSecond} -vsync cfr -use_wallclock_as_timestamps 1 " +
-            $"-c:a aac -ar 48000 -ac 2 -af aresample=async=1:first_pts=0 {(format == "mp4" ? "-movflags +faststart " : string.Empty)}-f {format} \"{options.OutputPath}\"";
+            $"-c:a aac -ar 48000 -ac 2 -af aresample=async=1:first_pts=0 -shortest {(format == "mp4" ? "-movflags +faststart " : string.Empty)}-f {format} \"{options.OutputPath}\"";
     }
 
     private static string BuildVideoInput(RecordingOptions options, int drawMouse)

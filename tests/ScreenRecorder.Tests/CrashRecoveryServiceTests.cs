@@ -4,13 +4,13 @@ using ScreenRecorder.Infrastructure;
 namespace ScreenRecorder.Tests;
 
 /// <summary>
-/// Tests that point LocalApplicationData (XDG_DATA_HOME on Linux) at a folder of their own share
-/// this collection, so they never run at the same time.
+/// Tests that change process-wide state (LocalApplicationData through XDG_DATA_HOME on Linux, PATH,
+/// the current folder) share this collection, which runs alone.
 /// </summary>
-[CollectionDefinition("LocalApplicationData", DisableParallelization = true)]
-public class LocalApplicationDataCollection;
+[CollectionDefinition("ProcessEnvironment", DisableParallelization = true)]
+public class ProcessEnvironmentCollection;
 
-[Collection("LocalApplicationData")]
+[Collection("ProcessEnvironment")]
 public class CrashRecoveryServiceTests
 {
     private readonly string _sessions;

@@ -929,13 +929,14 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// "None", "FullScreen" and any unknown name map to FullScreen. StartAsync has already handled
-    /// "None".
+    /// "None". "AudioOnly" records no video, only the audio files.
     /// </summary>
     private static RecordingMode ParseCaptureMode(string value)
     {
         if (value.Equals("Region", StringComparison.OrdinalIgnoreCase)) return RecordingMode.Region;
         if (value.Equals("Window", StringComparison.OrdinalIgnoreCase)) return RecordingMode.Window;
         if (value.Equals("AroundMouse", StringComparison.OrdinalIgnoreCase)) return RecordingMode.AroundMouse;
+        if (value.Equals("AudioOnly", StringComparison.OrdinalIgnoreCase)) return RecordingMode.AudioOnly;
         return RecordingMode.FullScreen;
     }
 
