@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Windows;
+using System.Windows.Interop;
 
 namespace ScreenRecorder.App.Helpers;
 
@@ -26,6 +28,30 @@ public static class WindowHelper
 
         public readonly int Width => Right - Left;
         public readonly int Height => Bottom - Top;
+    }
+
+    private const int GWL_EXSTYLE = -20;
+    private const int WS_EX_TRANSPARENT = 0x00000020;
+    private const int WS_EX_LAYERED = 0x00080000;
+    private const int WS_EX_TOOLWINDOW = 0x00000080;
+
+    [DllImport("user32.dll")]
+    private static extern int GetWindowLong(IntPtr hwnd, int index);
+
+    [DllImport("user32.dll")]
+    private static extern int SetWindowLong(IntPtr hwnd, int index, int newStyle);
+
+    /// <summary>
+    /// Once the window has its native handle, lets mouse input fall through it to the windows
+    /// below and keeps it out of the Alt+Tab list.
+    /// </summary>
+    public static void MakeClickThrough(Window window)
+    {
+        window.SourceInitialized += (s, e) =>
+        {
+            var handle = new WindowInteropHelper(window).Handle;
+            SetWindowLong(handle, GWL_EXSTYLE, GetWindowLong(handle, GWL_EXSTYLE) | WS_EX_TRANSPARENT | WS_EX_LAYERED | WS_EX_TOOLWINDOW);
+        };
     }
 
     private delegate bool EnumWindowsProc(IntPtr hwnd, IntPtr lParam);

@@ -7,6 +7,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 
+using ScreenRecorder.App.Helpers;
+
 namespace ScreenRecorder.App.Services;
 
 /// <summary>
@@ -50,16 +52,6 @@ public sealed class CursorHighlightOverlayService
     [DllImport("user32.dll")]
     private static extern short GetAsyncKeyState(int key);
 
-    [DllImport("user32.dll")]
-    private static extern int GetWindowLong(IntPtr hwnd, int index);
-
-    [DllImport("user32.dll")]
-    private static extern int SetWindowLong(IntPtr hwnd, int index, int newStyle);
-
-    private const int GWL_EXSTYLE = -20;
-    private const int WS_EX_TRANSPARENT = 0x00000020;
-    private const int WS_EX_LAYERED = 0x00080000;
-    private const int WS_EX_TOOLWINDOW = 0x00000080;
     private const int VK_LBUTTON = 0x01;
     private const int VK_RBUTTON = 0x02;
 
@@ -98,12 +90,7 @@ public sealed class CursorHighlightOverlayService
                 IsHitTestVisible = false
             };
 
-            _overlayWindow.SourceInitialized += (s, e) =>
-            {
-                var handle = new System.Windows.Interop.WindowInteropHelper(_overlayWindow).Handle;
-                var extendedStyle = GetWindowLong(handle, GWL_EXSTYLE);
-                SetWindowLong(handle, GWL_EXSTYLE, extendedStyle | WS_EX_TRANSPARENT | WS_EX_LAYERED | WS_EX_TOOLWINDOW);
-            };
+            WindowHelper.MakeClickThrough(_overlayWindow);
 
             _pollTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(15) };
             _pollTimer.Tick += OnPollTick;

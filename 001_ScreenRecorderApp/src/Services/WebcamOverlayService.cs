@@ -1,11 +1,12 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using AForge.Video;
 using AForge.Video.DirectShow;
+
+using ScreenRecorder.App.Helpers;
 
 namespace ScreenRecorder.App.Services;
 
@@ -23,16 +24,6 @@ public sealed class WebcamOverlayService
     private VideoCaptureDevice? _device;
     private string _position = "BottomRight";
 
-    [DllImport("user32.dll")]
-    private static extern int GetWindowLong(IntPtr hwnd, int index);
-
-    [DllImport("user32.dll")]
-    private static extern int SetWindowLong(IntPtr hwnd, int index, int newStyle);
-
-    private const int GWL_EXSTYLE = -20;
-    private const int WS_EX_TRANSPARENT = 0x00000020;
-    private const int WS_EX_LAYERED = 0x00080000;
-    private const int WS_EX_TOOLWINDOW = 0x00000080;
 
     public WebcamOverlayService()
     {
@@ -59,12 +50,7 @@ public sealed class WebcamOverlayService
                 IsHitTestVisible = false
             };
 
-            _overlayWindow.SourceInitialized += (s, e) =>
-            {
-                var handle = new System.Windows.Interop.WindowInteropHelper(_overlayWindow).Handle;
-                var extendedStyle = GetWindowLong(handle, GWL_EXSTYLE);
-                SetWindowLong(handle, GWL_EXSTYLE, extendedStyle | WS_EX_TRANSPARENT | WS_EX_LAYERED | WS_EX_TOOLWINDOW);
-            };
+            WindowHelper.MakeClickThrough(_overlayWindow);
         });
     }
 
