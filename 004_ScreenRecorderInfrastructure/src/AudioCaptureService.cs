@@ -7,25 +7,35 @@ namespace ScreenRecorder.Infrastructure;
 
 /// <summary>
 /// Records the microphone and the system sound (WASAPI loopback) into WAV files beside the video,
-/// named after it: name.mic.wav and name.system.wav. The video's own audio track is silence.
+/// named after it: name.mic.wav and name.system.wav. The encoder muxes them into the video at Stop.
 /// </summary>
 public sealed class AudioCaptureService : IAudioCaptureService
 {
     private readonly List<(IWaveIn Capture, WaveFileWriter Writer, TaskCompletionSource Stopped)> _recorders = [];
+    private WasapiOut? _silence;
     private volatile bool _paused;
 
-    /// <summary>A blank device id takes the default device of that direction.</summary>
+    /// <summary>
+    /// A blank device id takes the default device of that direction; with no device of a kind,
+    /// that source is skipped and the recording goes on without it.
+    /// </summary>
     public Task StartAsync(RecordingOptions options, CancellationToken cancellationToken)
     {
         _paused = false;
-        if (options.CaptureMicrophone)
+        if (options.CaptureMicrophone && Device(options.MicrophoneDeviceId, DataFlow.Capture) is { } microphone)
         {
-            Add(new WasapiCapture(Device(options.MicrophoneDeviceId, DataFlow.Capture)), options.OutputPath, "mic");
+            Add(new WasapiCapture(microphone), options.OutputPath, "mic");
         }
 
-        if (options.CaptureSystemAudio)
+        if (options.CaptureSystemAudio && Device(options.SystemAudioDeviceId, DataFlow.Render) is { } speaker)
         {
-            Add(new WasapiLoopbackCapture(Device(options.SystemAudioDeviceId, DataFlow.Render)), options.OutputPath, "system");
+            var loopback = new WasapiLoopbackCapture(speaker);
+            // Loopback delivers no data while nothing plays, so silence is played on that device
+            // for the whole recording: the file then has no gaps and keeps time with the video.
+            _silence = new WasapiOut(speaker, AudioClientShareMode.Shared, true, 100);
+            _silence.Init(new SilenceProvider(loopback.WaveFormat));
+            _silence.Play();
+            Add(loopback, options.OutputPath, "system");
         }
 
         return Task.CompletedTask;
@@ -57,12 +67,15 @@ public sealed class AudioCaptureService : IAudioCaptureService
         }
 
         _recorders.Clear();
+        _silence?.Dispose();
+        _silence = null;
     }
 
-    private static MMDevice Device(string? id, DataFlow flow)
+    private static MMDevice? Device(string? id, DataFlow flow)
     {
         using var enumerator = new MMDeviceEnumerator();
-        return string.IsNullOrWhiteSpace(id) ? enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia) : enumerator.GetDevice(id);
+        if (!string.IsNullOrWhiteSpace(id)) return enumerator.GetDevice(id);
+        return enumerator.HasDefaultAudioEndpoint(flow, Role.Multimedia) ? enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia) : null;
     }
 
     private void Add(IWaveIn capture, string outputPath, string suffix)

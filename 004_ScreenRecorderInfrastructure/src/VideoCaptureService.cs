@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using ScreenRecorder.Application;
@@ -17,6 +18,7 @@ public sealed class VideoCaptureService : IVideoCaptureService
     private CancellationTokenSource? _cts;
     private Task? _loop;
     private volatile bool _paused;
+    private readonly Stopwatch _unpaused = new();
 
     /// <summary>
     /// Returns once the pipe exists; FFmpeg, started next by the encoder, connects to it, and the
@@ -26,6 +28,7 @@ public sealed class VideoCaptureService : IVideoCaptureService
     {
         if (options.Mode == RecordingMode.AudioOnly) return Task.CompletedTask;
         _paused = false;
+        _unpaused.Reset();
         _pipe = new NamedPipeServerStream(PipeName, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         _cts = new CancellationTokenSource();
         _loop = Task.Run(() => WriteFramesAsync(options, _pipe, _cts.Token));
@@ -36,12 +39,14 @@ public sealed class VideoCaptureService : IVideoCaptureService
     public Task PauseAsync(CancellationToken cancellationToken)
     {
         _paused = true;
+        _unpaused.Stop();
         return Task.CompletedTask;
     }
 
     public Task ResumeAsync(CancellationToken cancellationToken)
     {
         _paused = false;
+        _unpaused.Start();
         return Task.CompletedTask;
     }
 
@@ -63,13 +68,20 @@ public sealed class VideoCaptureService : IVideoCaptureService
         try
         {
             await pipe.WaitForConnectionAsync(token);
+            if (!_paused) _unpaused.Restart();
             using var grabber = new ScreenGrabber(options.RegionWidth, options.RegionHeight);
-            using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1.0 / Math.Max(1, options.FramesPerSecond)));
+            var fps = Math.Max(1, options.FramesPerSecond);
+            using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1.0 / fps));
+            long written = 0;
             while (await timer.WaitForNextTickAsync(token))
             {
-                if (_paused) continue;
+                // FFmpeg stamps raw frames by their count, so the count follows the unpaused clock:
+                // late ticks and slow grabs are made up by writing the latest grab again.
+                var due = (long)(_unpaused.Elapsed.TotalSeconds * fps);
+                if (_paused || due <= written) continue;
                 var (x, y) = Origin(options);
-                await pipe.WriteAsync(grabber.Grab(x, y, options.ShowCursor), token);
+                var frame = grabber.Grab(x, y, options.ShowCursor);
+                for (; written < due; written++) await pipe.WriteAsync(frame, token);
             }
         }
         catch (OperationCanceledException)

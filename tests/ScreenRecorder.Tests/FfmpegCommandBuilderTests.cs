@@ -43,5 +43,6 @@ public class FfmpegCommandBuilderTests
     {
         var args = FfmpegCommandBuilder.Build(new RecordingOptions { RegionWidth = 640, RegionHeight = 480, FramesPerSecond = 24 });
         Assert.Contains(@"-pix_fmt bgra -s 640x480 -r 24 -i \\.\pipe\ScreenRecorderVideo", args);
+        Assert.Contains("-r 24 -fps_mode cfr ", args);
     }
 }

@@ -9,7 +9,7 @@ namespace ScreenRecorder.Tests;
 public class RecordingPipelineTests
 {
     [Fact]
-    public async Task EncoderRunsFfmpegUntilTheVideoPipeCloses()
+    public async Task EncoderRunsFfmpegUntilTheVideoPipeClosesThenMuxesTheRecordedSound()
     {
         // FFmpeg reads \\.\pipe\ScreenRecorderVideo; here that name is a FIFO in the current
         // folder, fed as video capture would, and ffmpeg.exe on PATH is the machine's ffmpeg.
@@ -31,10 +31,17 @@ public class RecordingPipelineTests
                 for (var i = 0; i < 20; i++) await pipe.WriteAsync(frame);
             }
 
+            // Audio capture has written the microphone's file by the time the encoder stops.
+            var mic = Path.Combine(dir, "out.mic.wav");
+            using (var tone = Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=2", mic])) await tone.WaitForExitAsync();
             await encoder.StopAsync(new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token);
 
             var probe = Process.Start(new ProcessStartInfo("ffprobe", ["-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", output]) { RedirectStandardOutput = true })!;
             Assert.InRange(double.Parse(probe.StandardOutput.ReadToEnd(), CultureInfo.InvariantCulture), 1.9, 2.2);
+            var volume = Process.Start(new ProcessStartInfo("ffmpeg", ["-i", output, "-map", "0:a", "-af", "volumedetect", "-f", "null", "-"]) { RedirectStandardError = true })!;
+            var meanVolume = System.Text.RegularExpressions.Regex.Match(volume.StandardError.ReadToEnd(), @"mean_volume: (-?[\d.]+) dB").Groups[1].Value;
+            Assert.True(double.Parse(meanVolume, CultureInfo.InvariantCulture) > -40, $"mean volume {meanVolume} dB");
+            Assert.False(File.Exists(mic));
         }
         finally
         {

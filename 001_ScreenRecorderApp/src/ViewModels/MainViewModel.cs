@@ -612,6 +612,18 @@ public partial class MainViewModel : ObservableObject
             }
         }
 
+        // Full screen takes the primary screen's size in device pixels, whatever an earlier area
+        // or around-mouse size left in the Region values.
+        if (ParseCaptureMode(SelectedCaptureMode) == RecordingMode.FullScreen)
+        {
+            var bounds = System.Windows.Forms.Screen.PrimaryScreen!.Bounds;
+            (RegionX, RegionY, RegionWidth, RegionHeight) = (0, 0, bounds.Width, bounds.Height);
+        }
+
+        // libx264's yuv420p needs even sizes; the custom around-mouse size from Settings can be odd.
+        RegionWidth -= RegionWidth % 2;
+        RegionHeight -= RegionHeight % 2;
+
         // 1. Collect config parameters into Domain layer options
         var options = new RecordingOptions
         {
