@@ -191,9 +191,11 @@ public partial class MainWindow : Window
     {
         try
         {
-            // Region mode captures the chosen rectangle. Otherwise it captures the whole virtual
+            // Region mode captures the floating frame's current rectangle, taken in device pixels
+            // as a recording takes it. Otherwise it captures the whole virtual
             // screen across all monitors, whose left and top edges can be negative. The WPF values
             // are cast straight to pixels without any DPI scaling.
+            if (ViewModel.IsRegionMode) ViewModel.UpdateRegionFromSelection();
             var region = ViewModel.IsRegionMode
                 ? new System.Drawing.Rectangle(ViewModel.RegionX, ViewModel.RegionY, ViewModel.RegionWidth, ViewModel.RegionHeight)
                 : new System.Drawing.Rectangle((int)SystemParameters.VirtualScreenLeft, (int)SystemParameters.VirtualScreenTop, (int)SystemParameters.VirtualScreenWidth, (int)SystemParameters.VirtualScreenHeight);

@@ -528,6 +528,35 @@ public partial class MainViewModel : ObservableObject
         _settingsService.SaveSettings(s);
     }
 
+    /// <summary>
+    /// Takes the floating frame's current region into RegionX/Y/Width/Height, for a recording or
+    /// a screenshot in Region mode. Without a frame the Region values stay as they are.
+    /// </summary>
+    public void UpdateRegionFromSelection()
+    {
+        var r = _regionSelectionService.GetCurrentRegion();
+        if (r.HasValue)
+        {
+            // The selection is scaled from DIPs to device pixels with the main window's
+            // transform, or 1.0 when there is no presentation source. At 150% a 101-DIP width
+            // gives 151 px, trimmed to 150.
+            var source = PresentationSource.FromVisual(System.Windows.Application.Current.MainWindow);
+            double dpiScaleX = source?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
+            double dpiScaleY = source?.CompositionTarget?.TransformToDevice.M22 ?? 1.0;
+            
+            RegionX = (int)(r.Value.X * dpiScaleX);
+            RegionY = (int)(r.Value.Y * dpiScaleY);
+            int w = (int)(r.Value.Width * dpiScaleX);
+            int h = (int)(r.Value.Height * dpiScaleY);
+
+            if (w % 2 != 0) w--;
+            if (h % 2 != 0) h--;
+
+            RegionWidth = w;
+            RegionHeight = h;
+        }
+    }
+
     [RelayCommand]
     private async Task StartAsync()
     {
@@ -573,27 +602,7 @@ public partial class MainViewModel : ObservableObject
         }
         else if (IsRegionMode)
         {
-            var r = _regionSelectionService.GetCurrentRegion();
-            if (r.HasValue)
-            {
-                // The selection is scaled from DIPs to device pixels with the main window's
-                // transform, or 1.0 when there is no presentation source. At 150% a 101-DIP width
-                // gives 151 px, trimmed to 150.
-                var source = PresentationSource.FromVisual(System.Windows.Application.Current.MainWindow);
-                double dpiScaleX = source?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
-                double dpiScaleY = source?.CompositionTarget?.TransformToDevice.M22 ?? 1.0;
-                
-                RegionX = (int)(r.Value.X * dpiScaleX);
-                RegionY = (int)(r.Value.Y * dpiScaleY);
-                int w = (int)(r.Value.Width * dpiScaleX);
-                int h = (int)(r.Value.Height * dpiScaleY);
-
-                if (w % 2 != 0) w--;
-                if (h % 2 != 0) h--;
-
-                RegionWidth = w;
-                RegionHeight = h;
-            }
+            UpdateRegionFromSelection();
         }
 
         // This check runs after the bounds blocks, which do nothing for "None". Declining the
@@ -865,8 +874,9 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Runs after LoadSettings. When devices exist, the first active microphone and speaker replace
-    /// any restored selection. Webcams, by contrast, only fill a blank selection.
+    /// Runs after LoadSettings. A restored microphone or speaker stays while it is still listed;
+    /// otherwise the first active one is taken, or none when there is none, so that recording
+    /// skips that source. Webcams only fill a blank selection.
     /// </summary>
     private void LoadAudioDevices()
     {
@@ -881,15 +891,8 @@ public partial class MainViewModel : ObservableObject
             Speakers.Add(new AudioDeviceItem(device.ID, device.FriendlyName));
         }
 
-        if (Microphones.Count > 0)
-        {
-            SelectedMicrophoneId = Microphones[0].Id;
-        }
-
-        if (Speakers.Count > 0)
-        {
-            SelectedSpeakerId = Speakers[0].Id;
-        }
+        SelectedMicrophoneId = (Microphones.FirstOrDefault(d => d.Id == SelectedMicrophoneId) ?? Microphones.FirstOrDefault())?.Id ?? string.Empty;
+        SelectedSpeakerId = (Speakers.FirstOrDefault(d => d.Id == SelectedSpeakerId) ?? Speakers.FirstOrDefault())?.Id ?? string.Empty;
     }
 
     private void LoadWebcams()
