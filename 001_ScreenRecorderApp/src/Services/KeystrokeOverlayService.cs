@@ -19,17 +19,6 @@ public sealed class KeystrokeOverlayService
     private Border _container;
     private System.Windows.Threading.DispatcherTimer _fadeTimer;
 
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern int GetWindowLong(IntPtr hwnd, int index);
-
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern int SetWindowLong(IntPtr hwnd, int index, int newStyle);
-
-    private const int GWL_EXSTYLE = -20;
-    private const int WS_EX_TRANSPARENT = 0x00000020;
-    private const int WS_EX_LAYERED = 0x00080000;
-    private const int WS_EX_TOOLWINDOW = 0x00000080;
-
     public KeystrokeOverlayService(GlobalKeyboardHookService keyboardHook)
     {
         _keyboardHook = keyboardHook;
@@ -85,16 +74,7 @@ public sealed class KeystrokeOverlayService
                 Height = SystemParameters.VirtualScreenHeight
             };
 
-            // The extended style needs a native handle, which exists only from SourceInitialized
-            // on; setting it earlier has nothing to act on.
-            _overlayWindow.SourceInitialized += (s, e) =>
-            {
-                var handle = new System.Windows.Interop.WindowInteropHelper(_overlayWindow).Handle;
-                var extendedStyle = GetWindowLong(handle, GWL_EXSTYLE);
-                // WS_EX_TRANSPARENT with WS_EX_LAYERED lets mouse input fall through to the
-                // windows below; WS_EX_TOOLWINDOW keeps the overlay out of the Alt+Tab list.
-                SetWindowLong(handle, GWL_EXSTYLE, extendedStyle | WS_EX_TRANSPARENT | WS_EX_LAYERED | WS_EX_TOOLWINDOW);
-            };
+            ScreenRecorder.App.Helpers.WindowHelper.MakeClickThrough(_overlayWindow);
 
             _fadeTimer = new System.Windows.Threading.DispatcherTimer
             {

@@ -19,17 +19,6 @@ public sealed class StaticOverlayService
     private TextBlock _textBlock;
     private Border _textContainer;
 
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern int GetWindowLong(IntPtr hwnd, int index);
-
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern int SetWindowLong(IntPtr hwnd, int index, int newStyle);
-
-    private const int GWL_EXSTYLE = -20;
-    private const int WS_EX_TRANSPARENT = 0x00000020;
-    private const int WS_EX_LAYERED = 0x00080000;
-    private const int WS_EX_TOOLWINDOW = 0x00000080;
-
     public StaticOverlayService()
     {
         InitializeWindow();
@@ -88,12 +77,7 @@ public sealed class StaticOverlayService
                 IsHitTestVisible = false
             };
 
-            _overlayWindow.SourceInitialized += (s, e) =>
-            {
-                var handle = new System.Windows.Interop.WindowInteropHelper(_overlayWindow).Handle;
-                var extendedStyle = GetWindowLong(handle, GWL_EXSTYLE);
-                SetWindowLong(handle, GWL_EXSTYLE, extendedStyle | WS_EX_TRANSPARENT | WS_EX_LAYERED | WS_EX_TOOLWINDOW);
-            };
+            ScreenRecorder.App.Helpers.WindowHelper.MakeClickThrough(_overlayWindow);
         });
     }
 
