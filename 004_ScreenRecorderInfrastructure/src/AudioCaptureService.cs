@@ -78,9 +78,12 @@ public sealed class AudioCaptureService : IAudioCaptureService
         return enumerator.HasDefaultAudioEndpoint(flow, Role.Multimedia) ? enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia) : null;
     }
 
+    /// <summary>The WAV file of one source ("mic" or "system") beside the recording.</summary>
+    internal static string WavPath(string outputPath, string source) => Path.ChangeExtension(outputPath, $".{source}.wav");
+
     private void Add(IWaveIn capture, string outputPath, string suffix)
     {
-        var writer = new WaveFileWriter(Path.ChangeExtension(outputPath, $".{suffix}.wav"), capture.WaveFormat);
+        var writer = new WaveFileWriter(WavPath(outputPath, suffix), capture.WaveFormat);
         var stopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         capture.DataAvailable += (_, e) =>
         {

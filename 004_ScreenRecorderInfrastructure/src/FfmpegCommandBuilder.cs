@@ -18,8 +18,6 @@ public static class FfmpegCommandBuilder
             _ => "medium"
         };
 
-        var format = Format(options);
-
         // A null ShowCursor counts as shown; only an explicit false gives 0.
         var drawMouse = options.ShowCursor != false ? 1 : 0;
         var videoInput = BuildVideoInput(options, drawMouse);
@@ -46,26 +44,26 @@ public static class FfmpegCommandBuilder
             $"-f lavfi -i anullsrc=channel_layout=stereo:sample_rate=48000 {videoFilter}" +
             $"-c:v libx264 -preset {preset} -tune zerolatency -b:v {options.VideoBitrateKbps}k -pix_fmt yuv420p " +
             $"-r {options.FramesPerSecond} -fps_mode cfr -use_wallclock_as_timestamps 1 " +
-            $"-c:a aac -ar 48000 -ac 2 -af aresample=async=1:first_pts=0 -shortest {(format == "mp4" ? "-movflags +faststart " : string.Empty)}-f {format} \"{options.OutputPath}\"";
+            $"-c:a aac -ar 48000 -ac 2 -af aresample=async=1:first_pts=0 -shortest {OutputFormat(options)} \"{options.OutputPath}\"";
     }
 
     /// <summary>
     /// Arguments that copy the finished recording's video into muxedPath with the given WAV files
-    /// as its only audio track, the microphone and system sound mixed into one when both exist, in the recording's container.
+    /// as its only audio track, the microphone and system sound mixed into one when both exist, in
+    /// the recording's container.
     /// </summary>
     public static string BuildMux(RecordingOptions options, IReadOnlyList<string> audioFiles, string muxedPath)
     {
-        var format = Format(options);
         var audio = audioFiles.Count > 1
             ? "-filter_complex \"[1:a][2:a]amix=inputs=2[a]\" -map \"[a]\""
             : "-map 1:a:0";
         return
             $"-y -i \"{options.OutputPath}\" {string.Concat(audioFiles.Select(file => $"-i \"{file}\" "))}-map 0:v:0 {audio} " +
-            $"-c:v copy -c:a aac -ar 48000 -ac 2 {(format == "mp4" ? "-movflags +faststart " : string.Empty)}-f {format} \"{muxedPath}\"";
+            $"-c:v copy -c:a aac -ar 48000 -ac 2 {OutputFormat(options)} \"{muxedPath}\"";
     }
 
-    private static string Format(RecordingOptions options) =>
-        options.Container.Equals("mkv", StringComparison.OrdinalIgnoreCase) ? "matroska" : "mp4";
+    private static string OutputFormat(RecordingOptions options) =>
+        options.Container.Equals("mkv", StringComparison.OrdinalIgnoreCase) ? "-f matroska" : "-movflags +faststart -f mp4";
 
     private static string BuildVideoInput(RecordingOptions options, int drawMouse)
     {
