@@ -46,11 +46,28 @@ public sealed class RecordingOrchestrator : IRecordingOrchestrator
 
         // Capture and encoding are started outside the lock, so a second StartAsync during this
         // window sees Preparing and throws instead of starting twice.
-        await _videoCaptureService.StartAsync(options, cancellationToken);
-        // The encoder starts after video capture and before audio capture, whereas pause and
-        // resume use other orders.
-        await _encodingService.StartAsync(options, cancellationToken);
-        await _audioCaptureService.StartAsync(options, cancellationToken);
+        try
+        {
+            await _videoCaptureService.StartAsync(options, cancellationToken);
+            // The encoder starts after video capture and before audio capture, whereas pause and
+            // resume use other orders.
+            await _encodingService.StartAsync(options, cancellationToken);
+            await _audioCaptureService.StartAsync(options, cancellationToken);
+        }
+        catch
+        {
+            // A failed start stops what did start, in the stop order, and leaves the session
+            // Failed, from which a new start is allowed.
+            await _videoCaptureService.StopAsync(CancellationToken.None);
+            await _audioCaptureService.StopAsync(CancellationToken.None);
+            await _encodingService.StopAsync(CancellationToken.None);
+            lock (_sync)
+            {
+                State = RecorderState.Failed;
+                CurrentSession!.State = RecorderState.Failed;
+            }
+            throw;
+        }
 
         lock (_sync)
         {
@@ -110,6 +127,10 @@ public sealed class RecordingOrchestrator : IRecordingOrchestrator
 
     private void StartJournalLoop()
     {
+        // The previous recording's loop was cancelled at its stop, so its timer and token source
+        // are disposed before being replaced.
+        _journalTimer?.Dispose();
+        _journalCts?.Dispose();
         _journalCts = new CancellationTokenSource();
         // A heartbeat fires every two seconds, so an interrupted session loses at most about two
         // seconds of progress data.

@@ -6,9 +6,10 @@ namespace ScreenRecorder.Tests;
 public class RecordingOrchestratorTests
 {
     /// <summary>Records every call of the three capture services in one shared log.</summary>
-    private sealed class RecordingService(string name, List<string> log) : IVideoCaptureService, IAudioCaptureService, IEncodingService
+    private sealed class RecordingService(string name, List<string> log, bool failStart = false) : IVideoCaptureService, IAudioCaptureService, IEncodingService
     {
-        public Task StartAsync(RecordingOptions options, CancellationToken cancellationToken) => Add("start");
+        public Task StartAsync(RecordingOptions options, CancellationToken cancellationToken) =>
+            failStart ? throw new FileNotFoundException("ffmpeg") : Add("start");
         public Task PauseAsync(CancellationToken cancellationToken) => Add("pause");
         public Task ResumeAsync(CancellationToken cancellationToken) => Add("resume");
         public Task StopAsync(CancellationToken cancellationToken) => Add("stop");
@@ -89,6 +90,21 @@ public class RecordingOrchestratorTests
         await _orchestrator.StartAsync(new RecordingOptions(), CancellationToken.None);
         Assert.Equal(RecorderState.Recording, _orchestrator.State);
         Assert.NotSame(first, _orchestrator.CurrentSession);
+    }
+
+    [Fact]
+    public async Task FailedStartStopsTheServicesAndLeavesTheSessionFailed()
+    {
+        var orchestrator = new RecordingOrchestrator(
+            new RecordingService("video", _log), new RecordingService("audio", _log),
+            new RecordingService("encoder", _log, failStart: true), _recovery);
+        await Assert.ThrowsAsync<FileNotFoundException>(() => orchestrator.StartAsync(new RecordingOptions(), CancellationToken.None));
+
+        Assert.Equal(RecorderState.Failed, orchestrator.State);
+        Assert.Equal(RecorderState.Failed, orchestrator.CurrentSession!.State);
+        Assert.Equal(["start video", "stop video", "stop audio", "stop encoder"], _log);
+        // A new start is not refused for its state; it fails again at the encoder.
+        await Assert.ThrowsAsync<FileNotFoundException>(() => orchestrator.StartAsync(new RecordingOptions(), CancellationToken.None));
     }
 
     [Fact]
