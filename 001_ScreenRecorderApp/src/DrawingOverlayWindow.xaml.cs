@@ -322,6 +322,11 @@ public partial class DrawingOverlayWindow : Window
 
         TextInputPanel.Visibility = Visibility.Collapsed;
 
+        // A drag under way is dropped with the shapes, so no later mouse move edits it.
+        _isDrawing = false;
+
+        _currentShape = null;
+
         Hide();
 
         // The event fires after Hide, so a handler sees the overlay already hidden.

@@ -138,6 +138,7 @@ public partial class FloatingRegionWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
+        _autoHideTimer.Stop();
         base.OnClosed(e);
         WindowClosed?.Invoke();
     }

@@ -193,12 +193,12 @@ public partial class MainWindow : Window
         {
             // Region mode captures the floating frame's current rectangle, taken in device pixels
             // as a recording takes it. Otherwise it captures the whole virtual
-            // screen across all monitors, whose left and top edges can be negative. The WPF values
-            // are cast straight to pixels without any DPI scaling.
+            // screen across all monitors, in device pixels, whose left and top edges can be
+            // negative.
             if (ViewModel.IsRegionMode) ViewModel.UpdateRegionFromSelection();
             var region = ViewModel.IsRegionMode
                 ? new System.Drawing.Rectangle(ViewModel.RegionX, ViewModel.RegionY, ViewModel.RegionWidth, ViewModel.RegionHeight)
-                : new System.Drawing.Rectangle((int)SystemParameters.VirtualScreenLeft, (int)SystemParameters.VirtualScreenTop, (int)SystemParameters.VirtualScreenWidth, (int)SystemParameters.VirtualScreenHeight);
+                : WinForms.SystemInformation.VirtualScreen;
                 
             using var bmp = new System.Drawing.Bitmap(region.Width, region.Height);
             // Graphics is disposed before Save so the copy is complete; the Bitmap stays alive
@@ -211,7 +211,7 @@ public partial class MainWindow : Window
             
             // Screenshots go beside the recording output; only when OutputPath has no directory
             // part does this fall back to the user's Videos folder.
-            var outDir = System.IO.Path.GetDirectoryName(ViewModel.OutputPath) ?? Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
+            var outDir = System.IO.Path.GetDirectoryName(ViewModel.OutputPath) is { Length: > 0 } dir ? dir : Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
             // The name is second-resolution, so two screenshots within the same second share a
             // file name and the later one replaces the earlier.
             var filename = $"Screenshot_{DateTime.Now:yyyyMMdd_HHmmss}.png";
@@ -416,12 +416,12 @@ public partial class MainWindow : Window
             return;
 
         uint mod = 0;
-        // These are RegisterHotKey modifier flags. Windows is present in Keyboard.Modifiers and in
-        // the display text but is never added to the flag set. For example, Ctrl+Shift+R gives mod
-        // 0x0006.
+        // These are RegisterHotKey modifier flags, Windows included as in the display text. For
+        // example, Ctrl+Shift+R gives mod 0x0006.
         if ((modifiers & ModifierKeys.Control) == ModifierKeys.Control) mod |= 0x0002; // MOD_CONTROL
         if ((modifiers & ModifierKeys.Alt) == ModifierKeys.Alt) mod |= 0x0001;     // MOD_ALT
         if ((modifiers & ModifierKeys.Shift) == ModifierKeys.Shift) mod |= 0x0004;   // MOD_SHIFT
+        if ((modifiers & ModifierKeys.Windows) == ModifierKeys.Windows) mod |= 0x0008; // MOD_WIN
 
         ViewModel.RecordModifier = mod;
         ViewModel.RecordKey = (uint)KeyInterop.VirtualKeyFromKey(key);
@@ -446,6 +446,7 @@ public partial class MainWindow : Window
         if ((modifiers & ModifierKeys.Control) == ModifierKeys.Control) mod |= 0x0002; // MOD_CONTROL
         if ((modifiers & ModifierKeys.Alt) == ModifierKeys.Alt) mod |= 0x0001;     // MOD_ALT
         if ((modifiers & ModifierKeys.Shift) == ModifierKeys.Shift) mod |= 0x0004;   // MOD_SHIFT
+        if ((modifiers & ModifierKeys.Windows) == ModifierKeys.Windows) mod |= 0x0008; // MOD_WIN
 
         ViewModel.PauseModifier = mod;
         ViewModel.PauseKey = (uint)KeyInterop.VirtualKeyFromKey(key);

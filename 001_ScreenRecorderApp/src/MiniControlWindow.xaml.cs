@@ -97,19 +97,22 @@ public partial class MiniControlWindow : Window
             return;
         }
 
-        // GetCursorPos gives physical pixels while Left and ActualWidth are device-independent, so
-        // the two only agree at 100% scaling.
+        // GetCursorPos gives physical pixels; they are scaled to device-independent units to
+        // compare with Left and ActualWidth.
         GetCursorPos(out POINT cursorPos);
+        var dpi = VisualTreeHelper.GetDpi(this);
+        double cursorX = cursorPos.X / dpi.DpiScaleX;
+        double cursorY = cursorPos.Y / dpi.DpiScaleY;
         
         // نطاق أوسع قليلاً لمنع الاختفاء المفاجئ عند الحافة
         double windowLeft = Left - 60;
         double windowRight = Left + ActualWidth + 60;
-        bool isOverWindow = cursorPos.X >= windowLeft && cursorPos.X <= windowRight;
+        bool isOverWindow = cursorX >= windowLeft && cursorX <= windowRight;
 
-        bool shouldShow = _isPinned || (cursorPos.Y <= TriggerZone && isOverWindow);
+        bool shouldShow = _isPinned || (cursorY <= TriggerZone && isOverWindow);
         // Checking _isVisible stops the hide animation from restarting on every tick while the
         // cursor stays low.
-        bool shouldHide = (!_isPinned) && cursorPos.Y > HideZone && _isVisible;
+        bool shouldHide = (!_isPinned) && cursorY > HideZone && _isVisible;
 
         // Showing only when not already shown means the slide-in is not restarted each tick while
         // pinned.
@@ -273,17 +276,14 @@ public partial class MiniControlWindow : Window
     }
 
     /// <summary>
-    /// SystemParameters values are doubles in device-independent units; the casts truncate them to
-    /// whole numbers.
+    /// The virtual screen in device pixels, as the per-display items take Screen.Bounds and a
+    /// recording takes its region.
     /// </summary>
     private void SetRegionToAllScreens()
     {
-        int x = (int)SystemParameters.VirtualScreenLeft;
-        int y = (int)SystemParameters.VirtualScreenTop;
-        int w = (int)SystemParameters.VirtualScreenWidth;
-        int h = (int)SystemParameters.VirtualScreenHeight;
+        var bounds = System.Windows.Forms.SystemInformation.VirtualScreen;
 
-        SetRegion(x, y, w, h);
+        SetRegion(bounds.X, bounds.Y, bounds.Width, bounds.Height);
     }
 
     private void AnimateTop(double targetTop)

@@ -13,7 +13,7 @@ public partial class SettingsWindow : Window
 
     private void OnOkClicked(object sender, RoutedEventArgs e)
     {
-        Close();
+        DialogResult = true;
     }
 
     private void OnCancelClicked(object sender, RoutedEventArgs e)

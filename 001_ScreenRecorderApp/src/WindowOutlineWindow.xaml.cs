@@ -51,10 +51,12 @@ public partial class WindowOutlineWindow : Window
         // When the rectangle can no longer be read, the outline hides itself and stops its timer.
         if (WindowHelper.GetWindowRect(_targetHandle, out WindowHelper.RectStruct rect))
         {
-            Left = rect.Left;
-            Top = rect.Top;
-            Width = rect.Width;
-            Height = rect.Height;
+            // GetWindowRect gives physical pixels; the window is placed in device-independent units.
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = rect.Left / dpi.DpiScaleX;
+            Top = rect.Top / dpi.DpiScaleY;
+            Width = rect.Width / dpi.DpiScaleX;
+            Height = rect.Height / dpi.DpiScaleY;
         }
         else
         {

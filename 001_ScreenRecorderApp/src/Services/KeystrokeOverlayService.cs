@@ -68,8 +68,8 @@ public sealed class KeystrokeOverlayService
                 Topmost = true,
                 ShowInTaskbar = false,
                 Content = root,
-                Left = 0,
-                Top = 0,
+                Left = SystemParameters.VirtualScreenLeft,
+                Top = SystemParameters.VirtualScreenTop,
                 Width = SystemParameters.VirtualScreenWidth,
                 Height = SystemParameters.VirtualScreenHeight
             };

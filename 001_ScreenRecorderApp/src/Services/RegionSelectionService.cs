@@ -60,9 +60,9 @@ public sealed class RegionSelectionService : IRegionSelectionService
     public Rect? GetCurrentRegion()
     {
         // Checked off the UI thread as a quick exit; the frame may still be closed by the time the
-        // Invoke runs.
+        // Invoke runs, which then gives null too.
         if (_floatingWindow == null) return null;
-        return System.Windows.Application.Current.Dispatcher.Invoke(() => _floatingWindow.GetCurrentCaptureRegion());
+        return System.Windows.Application.Current.Dispatcher.Invoke(() => _floatingWindow?.GetCurrentCaptureRegion());
     }
 
     public void CloseFloatingRegion()

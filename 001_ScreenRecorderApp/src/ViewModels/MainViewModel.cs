@@ -353,10 +353,11 @@ public partial class MainViewModel : ObservableObject
         
         _ = UpdateElapsedLoopAsync();
         
-        // Refresh the license profile shortly after startup
+        // Refresh the license profile shortly after startup, on the UI thread like every other
+        // change that auto-saves the settings.
         _ = Task.Delay(1500).ContinueWith(_ =>
         {
-            UpdateLicenseProfile();
+            System.Windows.Application.Current.Dispatcher.Invoke(UpdateLicenseProfile);
         });
 
         // Subscribe all general property modifications to save automatically
@@ -576,8 +577,9 @@ public partial class MainViewModel : ObservableObject
                 ScreenRecorder.App.Helpers.WindowHelper.GetWindowRect(TargetWindowHandle, out rect);
             }
             
-            int screenWidth = (int)SystemParameters.PrimaryScreenWidth;
-            int screenHeight = (int)SystemParameters.PrimaryScreenHeight;
+            // The window's bounds are device pixels, so the primary screen is taken in pixels too.
+            int screenWidth = System.Windows.Forms.Screen.PrimaryScreen!.Bounds.Width;
+            int screenHeight = System.Windows.Forms.Screen.PrimaryScreen!.Bounds.Height;
             
             // Example on a 1920-wide screen: Left -8 and Width 1936 give RegionX 0 and w 1936. The
             // clamp below cuts w to 1920, and the odd-size trim then keeps it at 1920. With a zero
@@ -1016,8 +1018,8 @@ public partial class MainViewModel : ObservableObject
                 System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
                 {
                     // Closing the toolbar only falls back to FullScreen while not recording.
-                    // During a recording, Region mode and its indicator stay.
-                    if (SelectedCaptureMode == "Region" && Status != "Recording")
+                    // During a recording, paused or not, Region mode and its indicator stay.
+                    if (SelectedCaptureMode == "Region" && Status != "Recording" && Status != "Paused")
                     {
                         SelectedCaptureMode = "FullScreen";
                     }
