@@ -18,9 +18,7 @@ public static class FfmpegCommandBuilder
             _ => "medium"
         };
 
-        // A null ShowCursor counts as shown; only an explicit false gives 0.
-        var drawMouse = options.ShowCursor != false ? 1 : 0;
-        var videoInput = BuildVideoInput(options, drawMouse);
+        var videoInput = BuildVideoInput(options);
         
         // Trial mode: overlay watermark text onto the video using drawtext
         // Uses the Windows system font arial.ttf
@@ -65,7 +63,7 @@ public static class FfmpegCommandBuilder
     private static string OutputFormat(RecordingOptions options) =>
         options.Container.Equals("mkv", StringComparison.OrdinalIgnoreCase) ? "-f matroska" : "-movflags +faststart -f mp4";
 
-    private static string BuildVideoInput(RecordingOptions options, int drawMouse)
+    private static string BuildVideoInput(RecordingOptions options)
     {
         // The -s size and -r rate must match the frames written to the pipe exactly, since
         // rawvideo has no header; 1920x1080 BGRA is 8,294,400 bytes per frame.
