@@ -1,5 +1,6 @@
 using ScreenRecorder.App.ViewModels;
 using ScreenRecorder.App.Services;
+using ScreenRecorder.App.Helpers;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Interop;
@@ -318,7 +319,7 @@ public partial class MainWindow : Window
                 mi.Items.Clear();
                 try
                 {
-                    var windows = ScreenRecorder.App.Helpers.WindowHelper.GetOpenWindows();
+                    var windows = WindowHelper.GetOpenWindows();
                     foreach (var win in windows)
                     {
                         var subItem = new MenuItem
@@ -340,7 +341,7 @@ public partial class MainWindow : Window
                             if (_windowOutline == null) _windowOutline = new WindowOutlineWindow();
                             _windowOutline.StartFollowing(win.Handle);
 
-                            ScreenRecorder.App.Helpers.WindowHelper.SetForegroundWindow(win.Handle);
+                            WindowHelper.SetForegroundWindow(win.Handle);
                         };
                         mi.Items.Add(subItem);
                     }

@@ -264,7 +264,7 @@ public partial class MiniControlWindow : Window
 
     private void SetRegion(int x, int y, int width, int height)
     {
-        if (DataContext is ViewModels.MainViewModel vm)
+        if (DataContext is MainViewModel vm)
         {
             vm.RegionX = x;
             vm.RegionY = y;

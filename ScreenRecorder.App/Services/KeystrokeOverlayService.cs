@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using ScreenRecorder.App.Helpers;
 using ScreenRecorder.Application.Interfaces;
 
 namespace ScreenRecorder.App.Services;
@@ -74,7 +75,7 @@ public sealed class KeystrokeOverlayService
                 Height = SystemParameters.VirtualScreenHeight
             };
 
-            ScreenRecorder.App.Helpers.WindowHelper.MakeClickThrough(_overlayWindow);
+            WindowHelper.MakeClickThrough(_overlayWindow);
 
             _fadeTimer = new System.Windows.Threading.DispatcherTimer
             {

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using ScreenRecorder.App.Helpers;
 using ScreenRecorder.Application.Interfaces;
 
 namespace ScreenRecorder.App.Services;
@@ -77,7 +78,7 @@ public sealed class StaticOverlayService
                 IsHitTestVisible = false
             };
 
-            ScreenRecorder.App.Helpers.WindowHelper.MakeClickThrough(_overlayWindow);
+            WindowHelper.MakeClickThrough(_overlayWindow);
         });
     }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,8 +14,10 @@ using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using ScreenRecorder.Application;
 using ScreenRecorder.Application.Interfaces;
+using ScreenRecorder.App.Helpers;
 using ScreenRecorder.App.Services;
 using ScreenRecorder.Domain;
+using ScreenRecorder.Shared.Licensing;
 using System.Windows;
 using System.Diagnostics;
 
@@ -28,8 +32,8 @@ public partial class MainViewModel : ObservableObject
     private readonly WebcamOverlayService _webcamOverlayService;
     private readonly IRegionSelectionService _regionSelectionService;
     private readonly SettingsService _settingsService;
-    private readonly ScreenRecorder.App.Services.UpdateService _updateService;
-    public ScreenRecorder.Shared.Licensing.ILicenseManager LicenseManager { get; }
+    private readonly UpdateService _updateService;
+    public ILicenseManager LicenseManager { get; }
 
     [ObservableProperty]
     private AppTab _currentTab;
@@ -311,8 +315,8 @@ public partial class MainViewModel : ObservableObject
         WebcamOverlayService webcamOverlayService,
         IRegionSelectionService regionSelectionService,
         SettingsService settingsService,
-        ScreenRecorder.App.Services.UpdateService updateService,
-        ScreenRecorder.Shared.Licensing.ILicenseManager licenseManager)
+        UpdateService updateService,
+        ILicenseManager licenseManager)
     {
         _orchestrator = orchestrator;
         _cursorOverlayService = cursorOverlayService;
@@ -406,7 +410,6 @@ public partial class MainViewModel : ObservableObject
         AudioBitrateKbps = s.AudioBitrateKbps;
         AudioChannels = s.AudioChannels;
         AudioFrequencyHz = s.AudioFrequencyHz;
-        RecordKeystrokes = s.RecordKeystrokes;
         KeystrokePosition = s.KeystrokePosition;
         if (!string.IsNullOrWhiteSpace(s.OutputPath))
         {
@@ -470,7 +473,7 @@ public partial class MainViewModel : ObservableObject
     /// Every other property change writes a full settings snapshot, including derived notifications
     /// such as IsRegionMode, IsCustomQuality and DownloadProgress.
     /// </summary>
-    private void OnPropertyChangedSaveSettings(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void OnPropertyChangedSaveSettings(object? sender, PropertyChangedEventArgs e)
     {
         // Ignore rapid ticker properties to save CPU/IO
         if (e.PropertyName == "Elapsed" || e.PropertyName == "Status" || e.PropertyName == "CurrentTab")
@@ -561,20 +564,20 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task StartAsync()
     {
-        // -1. Automatic Window Bounds Synchronization & Pixel-Perfect Override
+        // Window mode takes the target window's current bounds
         if (SelectedCaptureMode == "Window" && TargetWindowHandle != IntPtr.Zero)
         {
             // DWMWA_EXTENDED_FRAME_BOUNDS gives the visible frame without the invisible resize
             // border. A non-zero HRESULT falls back to GetWindowRect, which includes that border.
-            var hr = ScreenRecorder.App.Helpers.WindowHelper.DwmGetWindowAttribute(
+            var hr = WindowHelper.DwmGetWindowAttribute(
                 TargetWindowHandle, 
-                ScreenRecorder.App.Helpers.WindowHelper.DWMWA_EXTENDED_FRAME_BOUNDS, 
+                WindowHelper.DWMWA_EXTENDED_FRAME_BOUNDS, 
                 out var rect, 
-                System.Runtime.InteropServices.Marshal.SizeOf(typeof(ScreenRecorder.App.Helpers.WindowHelper.RectStruct)));
+                Marshal.SizeOf<WindowHelper.RectStruct>());
                 
             if (hr != 0)
             {
-                ScreenRecorder.App.Helpers.WindowHelper.GetWindowRect(TargetWindowHandle, out rect);
+                WindowHelper.GetWindowRect(TargetWindowHandle, out rect);
             }
             
             // The window's bounds are device pixels, so the primary screen is taken in pixels too.
@@ -635,7 +638,7 @@ public partial class MainViewModel : ObservableObject
         RegionWidth -= RegionWidth % 2;
         RegionHeight -= RegionHeight % 2;
 
-        // 1. Collect config parameters into Domain layer options
+        // Collect config parameters into Domain layer options
         var options = new RecordingOptions
         {
             FramesPerSecond = Fps,
@@ -659,7 +662,7 @@ public partial class MainViewModel : ObservableObject
             OutputPath = OutputPath
         };
 
-        // 2. Trigger Orchestrator capture pipeline
+        // Trigger Orchestrator capture pipeline
         try 
         {
             // Overlays, the stopwatch and the Recording status are only set after the orchestrator
@@ -902,8 +905,8 @@ public partial class MainViewModel : ObservableObject
         Webcams.Clear();
         try
         {
-            var webcamsDevices = new AForge.Video.DirectShow.FilterInfoCollection(AForge.Video.DirectShow.FilterCategory.VideoInputDevice);
-            foreach (AForge.Video.DirectShow.FilterInfo device in webcamsDevices)
+            var webcamsDevices = new FilterInfoCollection(FilterCategory.VideoInputDevice);
+            foreach (FilterInfo device in webcamsDevices)
             {
                 // AudioDeviceItem is reused for cameras, with the DirectShow moniker string as Id.
                 Webcams.Add(new AudioDeviceItem(device.MonikerString, device.Name));
@@ -1033,13 +1036,13 @@ public partial class MainViewModel : ObservableObject
         {
             // Uses the per-user Run key. The path is quoted so a folder with spaces is read as one
             // command. DeleteValue with false does not throw when the value is absent.
-            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+            using var key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
             if (key != null)
             {
                 const string appName = "RecoScreenRecorder";
                 if (value)
                 {
-                    string exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+                    string exePath = Process.GetCurrentProcess().MainModule?.FileName;
                     if (exePath != null)
                     {
                         key.SetValue(appName, $"\"{exePath}\"");
@@ -1273,7 +1276,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    public event System.Action? RequestScreenshot;
+    public event Action? RequestScreenshot;
 
     [RelayCommand]
     private void ToggleDrawingMode()
